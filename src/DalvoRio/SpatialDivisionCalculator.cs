@@ -737,6 +737,7 @@ namespace ZoneApp
                         {
                             var offsetCl = CurveLoop.CreateViaOffset(cl, offset, XYZ.BasisZ);
                             curveLoop.Add(offsetCl);
+                            curveLoops.Where(t => t != cl).ToList().ForEach(curveLoop.Add);
                         }
                         catch
                         {

@@ -1,18 +1,13 @@
 using System;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Events;
 using Autodesk.Revit.UI.Selection;
 using Microsoft.Win32;
-using Microsoft.Office.Interop.Excel;
 using System.IO;
 using System.Runtime.InteropServices.ComTypes;
 using System.CodeDom;
-using Autodesk.Revit.DB.ExtensibleStorage;
 using Autodesk.Revit.ApplicationServices;
 using Exception = System.Exception;
-using Autodesk.Revit.Creation;
-using Autodesk.Windows;
 using Application = Autodesk.Revit.ApplicationServices.Application;
 using Path = System.IO.Path;
 using Parameter = Autodesk.Revit.DB.Parameter;
