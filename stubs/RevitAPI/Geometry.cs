@@ -183,8 +183,6 @@ namespace Autodesk.Revit.DB
             return Create(corners.Select((t, i) => (Curve) Line.CreateBound(t, corners[(i + 1) % corners.Count])).ToList());
         }
 
-        public void Append(Curve curve) => curves.Add(curve);
-
         public void Transform(Transform transform) =>
             curves = curves.Select(t => t.CreateTransformed(transform)).ToList();
 
@@ -295,14 +293,10 @@ namespace Autodesk.Revit.DB
 
     public class SolidOptions
     {
+        // the stand-in draws nothing, so material and style are not kept
         public SolidOptions(ElementId materialId, ElementId graphicsStyleId)
         {
-            MaterialId = materialId;
-            GraphicsStyleId = graphicsStyleId;
         }
-
-        public ElementId MaterialId { get; }
-        public ElementId GraphicsStyleId { get; }
     }
 
     public static class GeometryCreationUtilities

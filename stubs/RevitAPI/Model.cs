@@ -78,37 +78,35 @@ namespace Autodesk.Revit.DB
 
     public class ForgeTypeId
     {
-        internal ForgeTypeId(string typeId, double internalUnitsPerUnit = 1)
+        internal ForgeTypeId(double internalUnitsPerUnit = 1)
         {
-            TypeId = typeId;
             InternalUnitsPerUnit = internalUnitsPerUnit;
         }
 
-        public string TypeId { get; }
         internal double InternalUnitsPerUnit { get; }
     }
 
     public static class SpecTypeId
     {
-        public static ForgeTypeId Length { get; } = new ForgeTypeId("spec:length");
-        public static ForgeTypeId Distance { get; } = new ForgeTypeId("spec:distance");
+        public static ForgeTypeId Length { get; } = new ForgeTypeId();
+        public static ForgeTypeId Distance { get; } = new ForgeTypeId();
 
         public static class Boolean
         {
-            public static ForgeTypeId YesNo { get; } = new ForgeTypeId("spec:yesno");
+            public static ForgeTypeId YesNo { get; } = new ForgeTypeId();
         }
 
         public static class String
         {
-            public static ForgeTypeId Text { get; } = new ForgeTypeId("spec:text");
+            public static ForgeTypeId Text { get; } = new ForgeTypeId();
         }
     }
 
     public static class UnitTypeId
     {
-        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("unit:millimeters", 1 / 304.8);
-        public static ForgeTypeId Meters { get; } = new ForgeTypeId("unit:meters", 1 / 0.3048);
-        public static ForgeTypeId CubicMeters { get; } = new ForgeTypeId("unit:cubicMeters", Math.Pow(1 / 0.3048, 3));
+        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId(1 / 304.8);
+        public static ForgeTypeId Meters { get; } = new ForgeTypeId(1 / 0.3048);
+        public static ForgeTypeId CubicMeters { get; } = new ForgeTypeId(Math.Pow(1 / 0.3048, 3));
     }
 
     public static class UnitUtils
@@ -157,7 +155,7 @@ namespace Autodesk.Revit.DB
 
     public class Workset
     {
-        public string Name { get; internal set; }
+        public string Name { get; }
     }
 
     public class WorksetTable
@@ -208,11 +206,9 @@ namespace Autodesk.Revit.DB
             this.document = document;
         }
 
-        public Category get_Item(BuiltInCategory categoryId) => Find(new ElementId(categoryId));
-
         public Category NewSubcategory(Category parentCategory, string name)
         {
-            var subcategory = new Category(document, document.NewId(), name);
+            var subcategory = new Category(document, document.NewId());
             categories[subcategory.Id] = subcategory;
             parentCategory.SubCategories.Items[name] = subcategory;
             return subcategory;
@@ -223,7 +219,7 @@ namespace Autodesk.Revit.DB
         {
             if (!categories.ContainsKey(id) && id.IntegerValue < -1)
             {
-                categories[id] = new Category(document, id, ((BuiltInCategory) id.IntegerValue).ToString());
+                categories[id] = new Category(document, id);
             }
 
             return categories.TryGetValue(id, out var category) ? category : null;
@@ -235,15 +231,13 @@ namespace Autodesk.Revit.DB
         private readonly Document document;
         private readonly Dictionary<GraphicsStyleType, GraphicsStyle> styles = new Dictionary<GraphicsStyleType, GraphicsStyle>();
 
-        internal Category(Document document, ElementId id, string name)
+        internal Category(Document document, ElementId id)
         {
             this.document = document;
             Id = id;
-            Name = name;
         }
 
         public ElementId Id { get; }
-        public string Name { get; }
         public CategoryType CategoryType => CategoryType.Model;
         public bool IsVisibleInUI => true;
         public Material Material { get; set; }
@@ -256,7 +250,7 @@ namespace Autodesk.Revit.DB
         {
             if (!styles.ContainsKey(graphicsStyleType))
             {
-                styles[graphicsStyleType] = new GraphicsStyle(document, this);
+                styles[graphicsStyleType] = new GraphicsStyle(document);
             }
 
             return styles[graphicsStyleType];
@@ -400,12 +394,9 @@ namespace Autodesk.Revit.DB
 
     public class GraphicsStyle : Element
     {
-        internal GraphicsStyle(Document document, Category category) : base(document, null)
+        internal GraphicsStyle(Document document) : base(document, null)
         {
-            GraphicsStyleCategory = category;
         }
-
-        public Category GraphicsStyleCategory { get; }
     }
 
     public class DirectShape : Element

@@ -86,7 +86,7 @@ namespace ZoneApp.Tests
 
         [Theory]
         [InlineData("nothing selected", "Info: No valid zones defined in filter")]
-        [InlineData("no zone parameters", "Error: Zone parameters not selected")]
+        [InlineData("no settings file", "Error: Zone parameters not selected")]
         [InlineData("no element parameters", "Error: Element parameters not selected")]
         [InlineData("a level as source", "Error: Unsupported element source")]
         [InlineData("a filter without rules", "Error: The element filter contains no filter")]
@@ -105,9 +105,11 @@ namespace ZoneApp.Tests
                 ["a filter that no element passes"] = ParameterFilterElement.Create(doc, "Masses", furniture,
                     new LogicalOrFilter(new List<ElementFilter> {new ElementMulticategoryFilter(mass)})).Id
             };
-            WriteSettings(doc, sources.TryGetValue(setup, out var source) ? source : RuleFilter, "ActualHeight",
-                setup == "no zone parameters" ? new long[0] : new[] {RoomName},
-                setup == "no element parameters" ? new long[0] : new[] {ZoneKey});
+            if (setup != "no settings file")
+            {
+                WriteSettings(doc, sources.TryGetValue(setup, out var source) ? source : RuleFilter, "ActualHeight",
+                    new[] {RoomName}, setup == "no element parameters" ? new long[0] : new[] {ZoneKey});
+            }
 
             Assert.Equal(Result.Cancelled, Run(Divide, setup == "nothing selected" ? new Element[0] : null));
             Assert.Contains(message, dialogs.ToString());
@@ -141,6 +143,7 @@ namespace ZoneApp.Tests
         {
             View3D.CreateIsometric(doc).SetCategoryHidden(new ElementId(BuiltInCategory.OST_Levels), levelsHidden);
             Level.Create(doc, Meters(8));
+            AddFurniture(doc, 2.5, 2, 8.2);
             var levels = new[] {LevelAt(0), LevelAt(1)};
             foreach (var level in levels)
             {
@@ -150,7 +153,7 @@ namespace ZoneApp.Tests
             WriteSettings(doc, RuleFilter, height, new[] {ZoneKey}, new[] {ZoneKey});
 
             Run(Divide, levels);
-            Assert.Equal(refusal == null ? new[] {"Level 1", "Level 1", "Level 1", "Level 2"} : new string[4], Zones);
+            Assert.Equal(refusal == null ? new[] {"Level 1", "Level 1", "Level 1", "Level 2", "NoValue"} : new string[5], Zones);
             Assert.Contains(refusal ?? "4 element(s) inside zones was updated", dialogs + string.Join("\n", report));
         }
 
