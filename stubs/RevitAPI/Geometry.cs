@@ -62,6 +62,17 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; }
         public XYZ Max { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
+
+        // the box around all the boxes; null when there are none
+        internal static BoundingBoxXYZ Union(IEnumerable<BoundingBoxXYZ> boxes)
+        {
+            var list = boxes.Where(t => t != null).ToList();
+            return !list.Any() ? null : new BoundingBoxXYZ
+            {
+                Min = new XYZ(list.Min(t => t.Min.X), list.Min(t => t.Min.Y), list.Min(t => t.Min.Z)),
+                Max = new XYZ(list.Max(t => t.Max.X), list.Max(t => t.Max.Y), list.Max(t => t.Max.Z))
+            };
+        }
     }
 
     public class Outline
@@ -180,8 +191,12 @@ namespace Autodesk.Revit.DB
                 return Curve.CrossingXY(previous.GetEndPoint(0), previous.GetEndPoint(1).Subtract(previous.GetEndPoint(0)),
                     t.GetEndPoint(0), t.GetEndPoint(1).Subtract(t.GetEndPoint(0)), out _, out _) ?? t.GetEndPoint(0);
             }).ToList();
-            return Create(corners.Select((t, i) => (Curve) Line.CreateBound(t, corners[(i + 1) % corners.Count])).ToList());
+            return Polygon(corners);
         }
+
+        // the closed polygon through the corners
+        internal static CurveLoop Polygon(IList<XYZ> corners) =>
+            Create(corners.Select((t, i) => (Curve) Line.CreateBound(t, corners[(i + 1) % corners.Count])).ToList());
 
         public void Transform(Transform transform) =>
             curves = curves.Select(t => t.CreateTransformed(transform)).ToList();

@@ -365,20 +365,8 @@ namespace Autodesk.Revit.DB
         public virtual GeometryElement get_Geometry(Options options) =>
             Shape.Any() ? new GeometryElement(Shape) : null;
 
-        public BoundingBoxXYZ get_BoundingBox(View view)
-        {
-            var boxes = Shape.OfType<Solid>().Select(t => t.GetBoundingBox()).ToList();
-            if (!boxes.Any())
-            {
-                return null;
-            }
-
-            return new BoundingBoxXYZ
-            {
-                Min = new XYZ(boxes.Min(t => t.Min.X), boxes.Min(t => t.Min.Y), boxes.Min(t => t.Min.Z)),
-                Max = new XYZ(boxes.Max(t => t.Max.X), boxes.Max(t => t.Max.Y), boxes.Max(t => t.Max.Z))
-            };
-        }
+        public BoundingBoxXYZ get_BoundingBox(View view) =>
+            BoundingBoxXYZ.Union(Shape.OfType<Solid>().Select(t => t.GetBoundingBox()));
 
         public bool IsHidden(View view) => Category != null && view.GetCategoryHidden(Category.Id);
     }
@@ -430,21 +418,17 @@ namespace Autodesk.Revit.DB
         // In a 3D view a level shows as a thin slab over the extents of the model's other elements.
         public override GeometryElement get_Geometry(Options options)
         {
-            var boxes = Document.Elements.Where(t => !(t is Level)).Select(t => t.get_BoundingBox(null))
-                .Where(t => t != null).ToList();
-            if (options.View == null || !boxes.Any())
+            var box = BoundingBoxXYZ.Union(Document.Elements.Where(t => !(t is Level)).Select(t => t.get_BoundingBox(null)));
+            if (options.View == null || box == null)
             {
                 return null;
             }
 
-            var corners = new[]
+            var loop = CurveLoop.Polygon(new[]
             {
-                new XYZ(boxes.Min(t => t.Min.X), boxes.Min(t => t.Min.Y), Elevation),
-                new XYZ(boxes.Max(t => t.Max.X), boxes.Min(t => t.Min.Y), Elevation),
-                new XYZ(boxes.Max(t => t.Max.X), boxes.Max(t => t.Max.Y), Elevation),
-                new XYZ(boxes.Min(t => t.Min.X), boxes.Max(t => t.Max.Y), Elevation)
-            };
-            var loop = CurveLoop.Create(corners.Select((t, i) => (Curve) Line.CreateBound(t, corners[(i + 1) % 4])).ToList());
+                new XYZ(box.Min.X, box.Min.Y, Elevation), new XYZ(box.Max.X, box.Min.Y, Elevation),
+                new XYZ(box.Max.X, box.Max.Y, Elevation), new XYZ(box.Min.X, box.Max.Y, Elevation)
+            });
             return new GeometryElement(new[] {new Solid(new[] {loop}, 0.1)});
         }
     }
