@@ -36,7 +36,7 @@ namespace ZoneApp
         private ElementLogicalFilter ElemLogicFilter { get; set; }
         private FilteredElementCollector AllElemsInFilter { get; set; }
 
-        private PointInPoly pp = new PointInPoly();
+        private PointInPoly pointInPoly = new PointInPoly();
 
         internal List<ElementId> InapplicableCategories = new List<ElementId>
         {
@@ -141,22 +141,22 @@ namespace ZoneApp
             var step = "";
             var reportData = new List<string>();
             
-            var done = new List<ElementId>();
+            var outsideIds = new List<ElementId>();
             using (var progressDialog =
                    new ProgressDialog("3D Zone Division", "Analyze 3D Zones", 0, 1, Zones.Count, false, true))
             {
                 progressDialog.RunDialog();
                 var stopWatch = new Stopwatch();
                 stopWatch.Start();
-                var isDone = new List<ElementId>();
+                var updatedIds = new List<ElementId>();
                 try
                 {
                     var offset = 0d;
                     for (var i = 0; i < 3; i++)
                     {
-                        done = ExecuteZone(progressDialog, offset, link_transform, 
-                            reportData, ref isDone);
-                        if (done.Any() == false)
+                        outsideIds = ExecuteZone(progressDialog, offset, link_transform, 
+                            reportData, ref updatedIds);
+                        if (outsideIds.Any() == false)
                         {
                             break;
                         }
@@ -168,7 +168,7 @@ namespace ZoneApp
                     using (var transaction = new Transaction(Doc, "Reset"))
                     {
                         transaction.Start();
-                        foreach (var idElem in done)
+                        foreach (var idElem in outsideIds)
                         {
                             var element = Doc.GetElement(idElem);
 
@@ -191,11 +191,11 @@ namespace ZoneApp
                         transaction.Commit();
                     }
 
-                    isDone = isDone.Distinct().ToList();
-                    done = done.Distinct().ToList();
+                    updatedIds = updatedIds.Distinct().ToList();
+                    outsideIds = outsideIds.Distinct().ToList();
 
-                    reportData.Add($"{isDone.Count()} element(s) inside zones was updated");
-                    reportData.Add($"{done.Count()} element(s) outside zones was reset");
+                    reportData.Add($"{updatedIds.Count()} element(s) inside zones was updated");
+                    reportData.Add($"{outsideIds.Count()} element(s) outside zones was reset");
                 }
                 catch (Exception e)
                 {
@@ -219,7 +219,7 @@ namespace ZoneApp
         }
 
         internal List<ElementId> ExecuteZone(ProgressDialog progressDialog, double offset, 
-            Transform link_transform, List<string> reportData, ref List<ElementId> isDone)
+            Transform link_transform, List<string> reportData, ref List<ElementId> updatedIds)
         {
             var zoneData = GetZoneData(Doc, progressDialog, ZoneSettings, Zones, link_transform,
                 offset, reportData);
@@ -326,24 +326,24 @@ namespace ZoneApp
                             //For each pair
                             for (var p = 0; p < ZoneSettings.SourceParameters.Count; p++)
                             {
-                                var sourcePp = ZoneSettings.SourceParameters[p];
-                                if (GetParameter(zoneData[i].Zone, sourcePp.ParameterKey, out var sPara))
+                                var sourceItem = ZoneSettings.SourceParameters[p];
+                                if (GetParameter(zoneData[i].Zone, sourceItem.ParameterKey, out var sPara))
                                 {
                                     GetParameterValue(Doc, sPara, wsTable, out var value);
-                                    sourcePp.Value = value;
+                                    sourceItem.Value = value;
                                 }
 
-                                zoneData[i].ParameterPair.Add(new ParameterPair(sourcePp, null));
+                                zoneData[i].ParameterPair.Add(new ParameterPair(sourceItem, null));
                             }
 
-                            var outline = zoneData[i].BoundingBox; 
+                            var boundingBox = zoneData[i].BoundingBox; 
                             for (var j = 0; j < elementsData.Count; j++)
                             {
                                 var elem = elementsData.ElementAt(j).Element;
-                                if ((outline.Min.Z < elementsData.ElementAt(j).Point.Z) &&
-                                    (elementsData.ElementAt(j).Point.Z < outline.Max.Z))
+                                if ((boundingBox.Min.Z < elementsData.ElementAt(j).Point.Z) &&
+                                    (elementsData.ElementAt(j).Point.Z < boundingBox.Max.Z))
                                 {
-                                    isDone.Add(elem.Id);
+                                    updatedIds.Add(elem.Id);
                                     //can be many parameters
                                     for (var p = 0; p < ZoneSettings.TargetParameters.Count; p++)
                                     {
@@ -366,7 +366,7 @@ namespace ZoneApp
                 transaction.Commit();
             }
 
-            return AllElemsInFilter.Select(t => t.Id).Except(isDone).Distinct().ToList();
+            return AllElemsInFilter.Select(t => t.Id).Except(updatedIds).Distinct().ToList();
         }
         
         public void Visualize(Transform transform)
@@ -671,7 +671,7 @@ namespace ZoneApp
             var levelsInZone = new List<Level>();
             var isLevel = zones[0] is Autodesk.Revit.DB.Level;
             View3D view = null;
-            var topElem = ElementId.InvalidElementId;
+            var lowestLevelId = ElementId.InvalidElementId;
             if (isLevel)
             {
                 if (zone_settings.SpatialHeight == ZoneHeight.ActualHeight)
@@ -682,7 +682,7 @@ namespace ZoneApp
                 }
 
                 levelsInZone = zones.Select(t => t).Cast<Level>().OrderBy(t => t.ProjectElevation).ToList();
-                topElem = levelsInZone[0].Id;
+                lowestLevelId = levelsInZone[0].Id;
                 if (!GetValid3DView(doc, levelsInZone, out var retView))
                 {
                     TaskDialog.Show("Error", "Could not find suitable 3D view for Level geometry.");
@@ -719,7 +719,7 @@ namespace ZoneApp
                     progress.ProgressIncrement(1, true);
                 }
 
-                IList<CurveLoop> curveLoop = new List<CurveLoop>();
+                IList<CurveLoop> boundaries = new List<CurveLoop>();
                 try
                 {
                     if (XUtils.GetCurveLoops(view, zones[i], options, out var curveLoops) == false)
@@ -736,22 +736,22 @@ namespace ZoneApp
                         try
                         {
                             var offsetCl = CurveLoop.CreateViaOffset(cl, offset, XYZ.BasisZ);
-                            curveLoop.Add(offsetCl);
-                            curveLoops.Where(t => t != cl).ToList().ForEach(curveLoop.Add);
+                            boundaries.Add(offsetCl);
+                            curveLoops.Where(t => t != cl).ToList().ForEach(boundaries.Add);
                         }
                         catch
                         {
-                            curveLoop = curveLoops;
+                            boundaries = curveLoops;
                         }
                     }
                     else
                     {
-                        curveLoop = curveLoops;
+                        boundaries = curveLoops;
                     }
 
-                    for (var c = 0; c < curveLoop.Count; c++)
+                    for (var c = 0; c < boundaries.Count; c++)
                     {
-                        curveLoop.ElementAt(c).Transform(transform);
+                        boundaries.ElementAt(c).Transform(transform);
                     }
                 }
                 catch
@@ -760,12 +760,12 @@ namespace ZoneApp
                     continue;
                 }
 
-                if (curveLoop == null)
+                if (boundaries == null)
                 {
                     continue;
                 }
 
-                if (curveLoop.Count == 0)
+                if (boundaries.Count == 0)
                 {
                     continue;
                 }
@@ -790,7 +790,7 @@ namespace ZoneApp
                 }
                 else if (zone_settings.SpatialHeight == ZoneHeight.NextBuildingStorey)
                 {
-                    var pointOnSurface = curveLoop.ElementAt(0).Center();
+                    var pointOnSurface = boundaries.ElementAt(0).Center();
 
                     var topElevation = LevelUtil.GetElevationOfNextBuildingStorey(
                         doc, transform, pointOnSurface.Z, levelsInZone, isLevel);
@@ -798,15 +798,15 @@ namespace ZoneApp
                     height = topElevation;
 
                     //Assume we should create a level below (the current level)
-                    if (zones[i].Id == topElem)
+                    if (zones[i].Id == lowestLevelId)
                     {
-                        var cl = curveLoop.ElementAt(0);
+                        var cl = boundaries.ElementAt(0);
                         var t = Transform.CreateTranslation(new XYZ(0, 0, -UnitUtils.ConvertToInternalUnits(10.0, UnitTypeId.Meters)));
                         var newCurveLoop = CurveLoop.CreateViaTransform(cl, t);
                         pointOnSurface = newCurveLoop.Center();
                         height = topElevation - pointOnSurface.Z;
-                        curveLoop.Clear();
-                        curveLoop.Add(newCurveLoop);
+                        boundaries.Clear();
+                        boundaries.Add(newCurveLoop);
                     }
                 }
 
@@ -816,7 +816,7 @@ namespace ZoneApp
                     return new List<ZoneData>();
                 }
 
-                var bb = curveLoop.ElementAt(0).GetCurveLoopBounds(height);
+                var bb = boundaries.ElementAt(0).GetCurveLoopBounds(height);
                 var min = bb.Min;
                 var max = bb.Max;
 
@@ -832,9 +832,9 @@ namespace ZoneApp
                     
                     //loop below
                     var t = Transform.CreateTranslation(new XYZ(0, 0, -UnitUtils.ConvertToInternalUnits(100, UnitTypeId.Millimeters)));
-                    for (int c = 0; c < curveLoop.Count; c++)
+                    for (int c = 0; c < boundaries.Count; c++)
                     {
-                        curveLoop.ElementAt(c).Transform(t);
+                        boundaries.ElementAt(c).Transform(t);
                     }
                 }
 
@@ -843,7 +843,7 @@ namespace ZoneApp
                 var z = new ZoneData
                 {
                     Zone = zones[i],
-                    ZoneBoundaries = curveLoop,
+                    ZoneBoundaries = boundaries,
                     Height = height,
                     BoundingBox = bb,
                     Outline = outline
@@ -964,13 +964,13 @@ namespace ZoneApp
 
         private void UpdateExclusionFilter(List<ZoneData> zoneData)
         {
-            var idToExclude = ExclusionFilter.GetIdsToExclude();
-            var idsToExclude = zoneData.SelectMany(x => x.ElementsInZone);
-            var finaleList = new List<ElementId>();
-            finaleList.AddRange(idsToExclude);
-            finaleList.AddRange(idToExclude);
-            finaleList = finaleList.Distinct().ToList();
-            ExclusionFilter = new ExclusionFilter(finaleList);
+            var excludedIds = ExclusionFilter.GetIdsToExclude();
+            var idsInZones = zoneData.SelectMany(x => x.ElementsInZone);
+            var finalList = new List<ElementId>();
+            finalList.AddRange(idsInZones);
+            finalList.AddRange(excludedIds);
+            finalList = finalList.Distinct().ToList();
+            ExclusionFilter = new ExclusionFilter(finalList);
         }
 
         private bool IsContained(Element element, CurveLoop loop, out XYZ point)
@@ -981,7 +981,7 @@ namespace ZoneApp
                 return false;
             }
 
-            return (pp.PolygonContains(points, testPoint));
+            return pointInPoly.PolygonContains(points, testPoint);
         }
 
         private bool GetTestPoint(Element element, out UV testPoint, out XYZ point)
