@@ -138,7 +138,6 @@ namespace ZoneApp
 
         public void Execute(Transform link_transform)
         {
-            var step = "";
             var reportData = new List<string>();
             
             var outsideIds = new List<ElementId>();
@@ -199,7 +198,7 @@ namespace ZoneApp
                 }
                 catch (Exception e)
                 {
-                    TaskDialog.Show("Error", e.Message + Environment.NewLine + step);
+                    TaskDialog.Show("Error", e.Message + Environment.NewLine);
                     progressDialog?.CloseIt();
                     return;
                 }
@@ -305,7 +304,7 @@ namespace ZoneApp
                                     for (var j = 1; j < zoneData[i].ZoneBoundaries.Count; j++)
                                     {
                                         var loop = zoneData[i].ZoneBoundaries.ElementAt(j);
-                                        if (IsContained(elem, loop, out var bbPoint))
+                                        if (IsContained(elem, loop, out _))
                                         {
                                             isInHole = true;
                                             break;
@@ -505,9 +504,8 @@ namespace ZoneApp
             {
                 geomElem = room.ClosedShell;
             }
-            else if (se is Space)
+            else if (se is Space space)
             {
-                Space space = se as Space;
                 geomElem = space.ClosedShell;
             }
             else
@@ -531,7 +529,7 @@ namespace ZoneApp
             solids = solids.OrderBy(t => t.Volume);
 
           
-            var allLoop = ((Face)solids.First().GetBottomFace()).GetEdgesAsCurveLoops().OrderBy(t => t.Area()).ToList();           
+            var allLoop = solids.First().GetBottomFace().GetEdgesAsCurveLoops().OrderBy(t => t.Area()).ToList();           
 
             var options = GetSolidOptions();
 
@@ -603,7 +601,7 @@ namespace ZoneApp
                         }             
                     }
 
-                    if (!Double.TryParse(para.AsValueString(), out var retDouble))
+                    if (!Double.TryParse(para.AsValueString(), out _))
                     {
                         retValue = para.AsValueString(); //try as string
                     }
@@ -677,11 +675,11 @@ namespace ZoneApp
                 if (zone_settings.SpatialHeight == ZoneHeight.ActualHeight)
                 {
                     TaskDialog.Show("Zone Height",
-                    $"{ZoneHeight.ActualHeight.ToString()}\" is not valid for Levels. Use  \"{ZoneHeight.NextBuildingStorey.ToString()}\" or a parameter on Levels called \"ZoneHeight\"");
+                    $"{ZoneHeight.ActualHeight}\" is not valid for Levels. Use  \"{ZoneHeight.NextBuildingStorey}\" or a parameter on Levels called \"ZoneHeight\"");
                     return zoneData;
                 }
 
-                levelsInZone = zones.Select(t => t).Cast<Level>().OrderBy(t => t.ProjectElevation).ToList();
+                levelsInZone = zones.Cast<Level>().OrderBy(t => t.ProjectElevation).ToList();
                 lowestLevelId = levelsInZone[0].Id;
                 if (!GetValid3DView(doc, levelsInZone, out var retView))
                 {
@@ -1059,8 +1057,7 @@ namespace ZoneApp
                 width += UnitUtils.ConvertToInternalUnits(0.05, UnitTypeId.Meters);
             }
 
-            var offsetCurve = curve.Curve.CreateOffset(width, XYZ.BasisZ);
-            return offsetCurve;
+            return curve.Curve.CreateOffset(width, XYZ.BasisZ);
         }
 
         private Solid UniteSolids(List<Solid> solidsToMerge)
@@ -1109,7 +1106,7 @@ namespace ZoneApp
                     {
                         var solid = instObj as Solid;
 
-                        if (solid == null || solid.Volume.IsZero() || solid == null)
+                        if (solid == null || solid.Volume.IsZero())
                         {
                             continue;
                         }
